@@ -1091,7 +1091,7 @@ public sealed partial class Plugin
             hereImg.color = Ink;
         }
         youTag = NameTag("You");
-        youTag.GetComponentInChildren<Text>().color = Orange;
+        youTag.GetComponentInChildren<Text>(true).color = Orange;
 
         GameObject hover2 = NewUi("HoverRing", dotLayer);
         hoverRing = (RectTransform)hover2.transform;
@@ -1403,7 +1403,7 @@ public sealed partial class Plugin
                 img.color = FriendBlue;
             }
             CanvasGroup tag = NameTag("");
-            Text label = tag.GetComponentInChildren<Text>();
+            Text label = tag.GetComponentInChildren<Text>(true);
             label.color = FriendBlue;
             playerDots.Add((r, tag, label));
         }

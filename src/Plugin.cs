@@ -653,7 +653,7 @@ namespace Calsato.PortalCompass
             {
                 initWait -= Time.unscaledDeltaTime;
                 initRetry -= Time.unscaledDeltaTime;
-                if (initRetry <= 0f)
+                if (initRetry <= 0f || initWait <= 0f)
                 {
                     initRetry = 1f;
                     TryInit(initWait <= 0f);
