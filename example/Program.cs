@@ -352,7 +352,8 @@ static class Host
 
     static bool Lit(Transform t, string strip) => t.Find(strip) is Transform s && s.gameObject.activeSelf;
 
-    // Each visible text, those of one widget on one line; > marks the selected row or tile, * the tab or chip on.
+    // Each visible text, those of one widget on one line; > marks the selected row or tile, * the tab
+    // or chip on. Markers of the map and the context menu give their place in their parent.
     static void Show()
     {
         foreach (Canvas canvas in Canvases)
@@ -362,7 +363,7 @@ static class Host
             foreach (var (g, depth) in Drawn(canvas.transform, 0))
             {
                 string text = ShownText(g);
-                bool marker = g.name is "Dot" or "Here" or "Player" or "SelRing";
+                bool marker = g.name is "Dot" or "Here" or "Player" or "SelRing" or "CtxMenu";
                 if (text == null && !marker || !Visible(g))
                 {
                     continue;

@@ -880,10 +880,14 @@ namespace Calsato.PortalCompass
                     }
                 }
             }
-            // Saved after handling, so next frame can see what the search and target were before
-            // that frame's input.
+            // Saved after handling, so next frame can see what the search was before that frame's
+            // input. The target is saved only while the search is empty, so Esc brings back the
+            // one from before typing.
             lastSearch = search.text;
-            beforeKey = SelectedEntry();
+            if (lastSearch.Length == 0)
+            {
+                beforeKey = SelectedEntry();
+            }
         }
 
         // Ctrl shortcuts and the quick tab's 1-6 keys are not typed into the search (AltGr still is).
