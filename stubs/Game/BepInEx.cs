@@ -179,36 +179,44 @@ namespace BepInEx.Configuration
         internal void Parse(string text) => Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
     }
 
-    // The plugin's .cfg file: read when an entry is bound, written with every entry.
+    // The plugin's .cfg file: read once, written with every entry bound.
     public sealed class ConfigFile
     {
         readonly string path;
         readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
+        readonly Dictionary<(string, string), string> read = new Dictionary<(string, string), string>();
 
-        public ConfigFile(string path) => this.path = path;
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigFile(string path)
         {
-            ConfigEntry<T> entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
-            entries.Add(entry);
-            string current = null;
+            this.path = path;
+            string section = null;
             foreach (string line in File.Exists(path) ? File.ReadAllLines(path) : new string[0])
             {
                 string t = line.Trim();
                 int eq = t.IndexOf('=');
                 if (t.StartsWith("[") && t.EndsWith("]"))
                 {
-                    current = t.Substring(1, t.Length - 2);
+                    section = t.Substring(1, t.Length - 2);
                 }
-                else if (!t.StartsWith("#") && eq > 0 && current == section && t.Substring(0, eq).Trim() == key)
+                else if (!t.StartsWith("#") && eq > 0)
                 {
-                    try
-                    {
-                        entry.Parse(t.Substring(eq + 1).Trim());
-                    }
-                    catch (FormatException)
-                    {
-                    }
+                    read[(section, t.Substring(0, eq).Trim())] = t.Substring(eq + 1).Trim();
+                }
+            }
+        }
+
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
+        {
+            ConfigEntry<T> entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
+            entries.Add(entry);
+            if (read.TryGetValue((section, key), out string text))
+            {
+                try
+                {
+                    entry.Parse(text);
+                }
+                catch (FormatException)
+                {
                 }
             }
             Save();
