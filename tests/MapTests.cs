@@ -11,7 +11,7 @@ public class MapTests
     [Fact]
     public void MapShowsExploredDotsThePlayerAndOthers()
     {
-        HostRun host = HostRun.Start(Map + "show\nclick Cave\nshow\nclick Dot#2\nshow\n");
+        HostRun host = HostRun.Start(Map + "show\nclick Cave\nshow\nclick Dot#2\nshow\nhover Dot#1\nshow\n");
         string[] lines = HostRun.Lines(host.Shows[0]);
         Assert.Contains("* Map", lines);
         Assert.Equal(new[] { "Dot 380,234", "Dot 478,355", "Here 332,242", "Player 363,257" }, Markers(host.Shows[0]));
@@ -24,6 +24,7 @@ public class MapTests
         Assert.Contains("> Swamp | 1.1 km", host.Shows[2]);
         Assert.Contains("SelRing 478,355", Markers(host.Shows[2]));
         Assert.DoesNotContain("Dot 281,273", Markers(host.Shows[2]));
+        Assert.Contains("Mill", HostRun.Lines(host.Shows[3]));
     }
 
     [Fact]
