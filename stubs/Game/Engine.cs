@@ -19,7 +19,6 @@ namespace UnityEngine
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
         public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
@@ -27,7 +26,6 @@ namespace UnityEngine
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public override bool Equals(object o) => o is Vector2 v && v == this;
         public override int GetHashCode() => x.GetHashCode() ^ y.GetHashCode();
-        public override string ToString() => $"({x:0.##}, {y:0.##})";
     }
 
     public struct Vector3
@@ -36,7 +34,6 @@ namespace UnityEngine
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static float Distance(Vector3 a, Vector3 b) => Mathf.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) + (a.z - b.z) * (a.z - b.z));
-        public override string ToString() => $"({x:0.##}, {y:0.##}, {z:0.##})";
     }
 
     public struct Vector4
@@ -55,7 +52,6 @@ namespace UnityEngine
         public float xMax => x + width;
         public float yMax => y + height;
         public Vector2 size => new Vector2(width, height);
-        public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
         public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
     }
 
@@ -182,8 +178,6 @@ namespace UnityEngine
             }
         }
 
-        public GameObject() : this("New Game Object") { }
-
         public Transform transform { get; }
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -299,7 +293,6 @@ namespace UnityEngine
         public Quaternion rotation { get; set; }
         public Quaternion localRotation { get; set; }
         public Transform parent { get => up; set => SetParent(value); }
-        public int childCount => children.Count;
 
         public void SetParent(Transform p, bool worldPositionStays = true)
         {
@@ -308,7 +301,6 @@ namespace UnityEngine
             p?.children.Add(this);
         }
 
-        public Transform GetChild(int i) => children[i];
         public Transform Find(string n) => children.FirstOrDefault(c => c.gameObject.name == n);
         public void SetAsFirstSibling() => Move(0);
         public void SetAsLastSibling() => Move(up == null ? 0 : up.children.Count - 1);
@@ -458,7 +450,6 @@ namespace UnityEngine
         }
 
         public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
-        public Color32[] GetPixels32() => pixels;
         public void Apply() { }
     }
 
@@ -478,9 +469,7 @@ namespace UnityEngine
         Dictionary<string, Vector4> values = new Dictionary<string, Vector4>();
 
         public void SetFloat(string key, float v) => values[key] = new Vector4(v, 0f, 0f, 0f);
-        public float GetFloat(string key) => values.TryGetValue(key, out Vector4 v) ? v.x : 0f;
         public void SetVector(string key, Vector4 v) => values[key] = v;
-        public Vector4 GetVector(string key) => values.TryGetValue(key, out Vector4 v) ? v : default;
 
         protected override Object Copy()
         {
@@ -515,7 +504,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float unscaledDeltaTime { get; internal set; }
-        public static float unscaledTime { get; internal set; }
     }
 
     // Characters typed this frame, read by the focused input field.
@@ -537,7 +525,6 @@ namespace UnityEngine
         public static void Frame()
         {
             Time.unscaledDeltaTime = Step;
-            Time.unscaledTime += Step;
             while (events.Count > 0)
             {
                 events.Dequeue()();

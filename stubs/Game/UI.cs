@@ -347,7 +347,7 @@ namespace UnityEngine.UI
     public sealed class ScrollRect : UIBehaviour
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
-        public bool horizontal = true, vertical = true;
+        public bool horizontal = true;
         public MovementType movementType;
         public float scrollSensitivity = 1f;
         public RectTransform viewport, content;

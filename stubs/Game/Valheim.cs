@@ -132,7 +132,6 @@ public sealed class Minimap : MonoBehaviour
 {
     public enum PinType { Icon0, Player = 8, Ping = 12 }
 
-    [Serializable]
     public sealed class SpriteData
     {
         public PinType m_name;
