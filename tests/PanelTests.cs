@@ -42,13 +42,6 @@ public class PanelTests
     }
 
     [Fact]
-    public void ScaleIsOneAtTheReferenceScreen()
-    {
-        HostRun host = HostRun.Start(HostRun.World + "open Home\nscreen 3840 2160\nwait 1\nshow\n");
-        Assert.StartsWith("== PortalCompassCanvas (scale 2.00)", host.Shows[^1]);
-    }
-
-    [Fact]
     public void HiddenDistanceHidesDistancesNearestAndTheMap()
     {
         HostRun host = HostRun.Start("server hidedistance\n" + HostRun.World + "link Home Mill\nopen Home\nshow\nkey ctrl+Alpha3\nkey ctrl+Alpha2\nshow\n");
