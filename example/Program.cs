@@ -114,10 +114,10 @@ static class Host
                 PlatformPrefs.SetFloat("GuiScale", F(w[1]));
                 break;
             case "character":
-                Game.instance.GetPlayerProfile().m_playerName = rest;
+                Game.instance.GetPlayerProfile().m_playerName = w[1];
                 break;
             case "world":
-                ZNet.instance.m_worldName = rest;
+                ZNet.instance.m_worldName = w[1];
                 break;
             case "load":
                 Chainloader.Load(Assembly.Load(w[1] == "xportal" ? "XPortal" : "PortalCompass"));
@@ -126,11 +126,11 @@ static class Host
                 Engine.Quit();
                 return false;
             case "open":
-                Panel.ConfigurePortal(Zdo(rest).m_uid);
+                Panel.ConfigurePortal(Zdo(w[1]).m_uid);
                 Frames(3);
                 break;
             case "teleport":
-                portals[rest].Teleport(Player.m_localPlayer);
+                portals[w[1]].Teleport(Player.m_localPlayer);
                 Frames(3);
                 break;
             case "close":
