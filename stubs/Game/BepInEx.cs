@@ -169,14 +169,17 @@ namespace BepInEx.Configuration
             get => value;
             set
             {
-                this.value = Description?.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value);
+                this.value = Clamp(value);
                 file.Save();
             }
         }
 
         internal override string DefaultText => Convert.ToString(defaultValue, CultureInfo.InvariantCulture);
         internal override string Text => Convert.ToString(value, CultureInfo.InvariantCulture);
-        internal void Parse(string text) => Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+        T Clamp(T v) => Description?.AcceptableValues == null ? v : (T)Description.AcceptableValues.Clamp(v);
+
+        // Read from the file, which Bind writes after.
+        internal void Parse(string text) => value = Clamp((T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture));
     }
 
     // The plugin's .cfg file: read once, written with every entry bound.

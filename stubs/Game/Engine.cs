@@ -199,6 +199,9 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public T GetComponent<T>() => components.Where(c => c).OfType<T>().FirstOrDefault();
+
+        // The live components that take part: behaviours only while enabled.
+        internal IEnumerable<Component> Enabled => components.Where(c => c && (!(c is Behaviour b) || b.enabled));
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
@@ -597,12 +600,15 @@ namespace UnityEngine
                 {
                     Disable(g);
                 }
-                foreach (Component c in Enumerable.Reverse(g.GetComponentsInChildren<Component>(true)))
+                foreach (Transform t in Enumerable.Reverse(g.GetComponentsInChildren<Transform>(true)))
                 {
-                    (c as MonoBehaviour)?.Call("OnDestroy");
-                    c.destroyed = true;
-                    c.gameObject.destroyed = true;
-                    objects.Remove(c.gameObject);
+                    foreach (Component c in t.gameObject.components)
+                    {
+                        (c as MonoBehaviour)?.Call("OnDestroy");
+                        c.destroyed = true;
+                    }
+                    t.gameObject.destroyed = true;
+                    objects.Remove(t.gameObject);
                 }
                 g.transform.SetParent(null);
                 return;

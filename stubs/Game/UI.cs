@@ -84,7 +84,7 @@ namespace UnityEngine.EventSystems
         public delegate void EventFunction<T>(T handler, BaseEventData eventData);
 
         static List<T> Handlers<T>(GameObject g) =>
-            g && g.activeInHierarchy ? g.components.Where(c => c && (!(c is Behaviour b) || b.enabled)).OfType<T>().ToList() : new List<T>();
+            g && g.activeInHierarchy ? g.Enabled.OfType<T>().ToList() : new List<T>();
 
         // Every handler on that object gets it.
         public static bool Execute<T>(GameObject target, BaseEventData data, EventFunction<T> f) where T : IEventSystemHandler
@@ -533,7 +533,7 @@ namespace UnityEngine.UI
         {
             float best = 0f;
             int priority = int.MinValue;
-            foreach (ILayoutElement e in r.gameObject.components.Where(c => c && (!(c is Behaviour b) || b.enabled)).OfType<ILayoutElement>())
+            foreach (ILayoutElement e in r.gameObject.Enabled.OfType<ILayoutElement>())
             {
                 float v = e.Get(axis, kind);
                 if (v >= 0f && (e.layoutPriority > priority || e.layoutPriority == priority && v > best))
