@@ -631,7 +631,12 @@ namespace Calsato.PortalCompass
             {
                 return 0;
             }
-            return char.IsLetterOrDigit(e.Name[at - 1]) ? 2 : 1;
+            // A later place where a word starts counts, such as "Iron" in "Biron Iron".
+            while (at > 0 && char.IsLetterOrDigit(e.Name[at - 1]))
+            {
+                at = e.Name.IndexOf(q, at + 1, StringComparison.OrdinalIgnoreCase);
+            }
+            return at > 0 ? 1 : 2;
         }
 
         /// <summary>

@@ -8,10 +8,11 @@ public class SearchTests
     [Fact]
     public void TypingRanksByStartThenWordThenAnywhereThenDistance()
     {
-        string[] lines = HostRun.Lines(HostRun.Start(Mills + "type mill\nshow\n").Shows[0]);
+        string[] lines = HostRun.Lines(HostRun.Start("portal \"Amill Mill\" 10 30 0\n" + Mills + "key ctrl+Alpha2\ntype mill\nshow\n").Shows[0]);
         int at = System.Array.IndexOf(lines, "> Millbrook | 1.7 km");
-        Assert.Contains("4 of 5 · Enter = top match", lines);
-        Assert.Equal(new[] { "> Millbrook | 1.7 km", "Old Mill | 126 m", "Dark Mill | 3.0 km", "Camill | 76 m" }, lines[at..(at + 4)]);
+        Assert.Contains("5 of 6 · Enter = top match", lines);
+        // "Amill Mill" is a word match through its second word.
+        Assert.Equal(new[] { "> Millbrook | 1.7 km", "Amill Mill | 10 m", "Old Mill | 126 m", "Dark Mill | 3.0 km", "Camill | 76 m" }, lines[at..(at + 5)]);
         Assert.Contains("1.7 km north-east", lines);
     }
 
