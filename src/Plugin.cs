@@ -825,7 +825,8 @@ namespace Calsato.PortalCompass
             else if (ZInput.GetKeyDown(KeyCode.Return, true) || ZInput.GetKeyDown(KeyCode.KeypadEnter, true))
             {
                 // Enter while typing: no match does nothing, one match links to it, and several
-                // link to the top match, which Refresh has already set as the target.
+                // link to the selected row, or to the top match when nothing shown is selected
+                // (Refresh leaves the target alone when the top match is not shown).
                 if (typing)
                 {
                     List<Entry> found = Matches(lastSearch.Trim());
@@ -835,7 +836,7 @@ namespace Calsato.PortalCompass
                         focusIn = 1;
                         return;
                     }
-                    if (found.Count == 1)
+                    if (found.Count == 1 || sel < 0)
                     {
                         SetTarget(found[0]);
                     }

@@ -22,10 +22,13 @@ public class SearchTests
         HostRun host = HostRun.Start(Mills + "type zz\nkey Return\nshow\nportals\nquit\n");
         Assert.Contains("no match", host.Shows[0]);
         Assert.Contains("Home at 0,30,0 -> Swamp", host.Output);
-        host.Run(Mills + "type cam\nshow\nkey Return\nportals\nopen Home\ntype mill\nkey Return\nportals\n");
+        // The Recent chip shows Camill but not the top match, Millbrook; a row picked with Down still wins.
+        host.Run(Mills + "type cam\nshow\nkey Return\nportals\nteleport Home\nopen Home\nkey ctrl+Alpha2\nclick Recent\ntype mill\nkey Return\nportals\n"
+            + "open Home\ntype mill\nkey DownArrow\nkey Return\nportals\n");
         Assert.Contains("1 match · Enter to link", host.Shows[0]);
         Assert.Contains("Home at 0,30,0 -> Camill", host.Output);
         Assert.Contains("Home at 0,30,0 -> Millbrook", host.Output);
+        Assert.Contains("Home at 0,30,0 -> Old Mill", host.Output);
     }
 
     [Fact]
