@@ -1682,6 +1682,8 @@ public sealed partial class Plugin
             {
                 CloseContext();
                 SetTarget(e);
+                // The pinged portal is selected too, so the row, the bottom line, Link and Pin agree.
+                Select(nav.FindIndex(n => n.Entry == e), false);
                 Ping();
             }, PingSprite(), Ink);
         }

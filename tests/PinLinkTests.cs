@@ -62,8 +62,11 @@ public class PinLinkTests
     [Fact]
     public void PingPressesXPortalsButtonForARealTargetOnly()
     {
-        HostRun host = HostRun.Start(HostRun.World + "open Home\nshow\nclick Meadow\nclick Ping\nrclick Swamp\nclick Ping\n");
+        HostRun host = HostRun.Start(HostRun.World + "open Home\nshow\nclick Meadow\nclick Ping\nrclick Swamp\nclick Ping\nshow\n");
         Assert.DoesNotContain("Ping", host.Shows[0]);
+        // A menu Ping selects the pinged portal, so the row and the bottom line show what Link acts on.
+        Assert.Contains("> Swamp | 1.7 km", host.Shows[1]);
+        Assert.Contains("1.7 km north-east", host.Shows[1]);
         Assert.Contains("[Info   :   XPortal] Ping: Meadow at 60, 70", host.Output);
         Assert.Contains("[Info   :   XPortal] Ping: Swamp at 900, 1500", host.Output);
     }
