@@ -161,6 +161,8 @@ namespace Calsato.PortalCompass
         int adoptChecks = 30;
 
         readonly List<GameObject> xpWidgets = new();
+        // The widgets XPortal itself had hidden when this panel opened; Close leaves them hidden.
+        readonly List<GameObject> xpHidden = new();
         readonly List<(string, Image, Text)> tabs = new List<(string, Image, Text)>();
         readonly List<(string, Image, Text)> chips = new List<(string, Image, Text)>();
         readonly List<Entry> entries = new();
@@ -446,9 +448,14 @@ namespace Calsato.PortalCompass
             // XPortal's children are listed again on each open so that Close shows the same set it
             // hid.
             xpWidgets.Clear();
+            xpHidden.Clear();
             foreach (Transform child in mainPanel.transform)
             {
                 xpWidgets.Add(child.gameObject);
+                if (!child.gameObject.activeSelf)
+                {
+                    xpHidden.Add(child.gameObject);
+                }
             }
             HideXPortalWidgets();
             mainImg = mainPanel.GetComponent<Image>();
@@ -566,7 +573,7 @@ namespace Calsato.PortalCompass
             }
             foreach (GameObject w in xpWidgets)
             {
-                if (w)
+                if (w && !xpHidden.Contains(w))
                 {
                     w.SetActive(true);
                 }
