@@ -202,7 +202,7 @@ public sealed partial class Plugin
         {
             return;
         }
-        Store.Entry s = S;
+        Store.Entry s = CharacterStore;
         // Only pins for portals in the list now count toward the limit, so pins for portals that
         // are gone do not block new ones.
         if (!s.pinned.Contains(e.Key) && s.pinned.Count(k => Portals.Any(p => p.Key == k)) >= MaxPins)
@@ -420,10 +420,10 @@ public sealed partial class Plugin
     static void Glow(GameObject go, float alpha)
     {
         GameObject glow = NewUi("Glow", go.transform);
-        RectTransform r0 = (RectTransform)glow.transform;
-        r0.anchorMin = Vector2.zero;
-        r0.anchorMax = Vector2.one;
-        r0.offsetMin = r0.offsetMax = Vector2.zero;
+        RectTransform r = (RectTransform)glow.transform;
+        r.anchorMin = Vector2.zero;
+        r.anchorMax = Vector2.one;
+        r.offsetMin = r.offsetMax = Vector2.zero;
         glow.transform.SetAsFirstSibling();      // behind the control's text
         Image gi = glow.AddComponent<Image>();
         gi.color = new Color(HoverGlow.r, HoverGlow.g, HoverGlow.b, alpha);

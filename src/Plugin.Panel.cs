@@ -399,7 +399,7 @@ public sealed partial class Plugin
 
     void Refresh(bool selectCurrent = false, Entry keep = null)
     {
-        string q = Q;
+        string q = Query;
         Clear(quickArea);
         Clear(listContent);
         Clear(railArea);
@@ -515,7 +515,7 @@ public sealed partial class Plugin
 
         // Pins are listed in pin order; pins whose portal is not in the list now are skipped but
         // left in the store.
-        List<Entry> pins = S.pinned.Select(k => Portals.FirstOrDefault(e => e.Key == k)).Where(e => e != null).Take(MaxPins).ToList();
+        List<Entry> pins = CharacterStore.pinned.Select(k => Portals.FirstOrDefault(e => e.Key == k)).Where(e => e != null).Take(MaxPins).ToList();
         GameObject pinnedPanel = Panel("Pinned", quickArea, PinBox);
         VerticalLayoutGroup pv = pinnedPanel.AddComponent<VerticalLayoutGroup>();
         pv.padding = new RectOffset(12, 12, 8, 12);
@@ -1093,16 +1093,16 @@ public sealed partial class Plugin
         youTag = NameTag("You");
         youTag.GetComponentInChildren<Text>(true).color = Orange;
 
-        GameObject hover2 = NewUi("HoverRing", dotLayer);
-        hoverRing = (RectTransform)hover2.transform;
+        GameObject hoverRingGo = NewUi("HoverRing", dotLayer);
+        hoverRing = (RectTransform)hoverRingGo.transform;
         hoverRing.anchorMin = hoverRing.anchorMax = Vector2.zero;
         hoverRing.pivot = new Vector2(0.5f, 0.5f);
         hoverRing.sizeDelta = new Vector2(34f, 34f);
-        Image hoverImg = hover2.AddComponent<Image>();
+        Image hoverImg = hoverRingGo.AddComponent<Image>();
         hoverImg.sprite = RingSprite();
         hoverImg.color = new Color(1f, 1f, 1f, 0.85f);
         hoverImg.raycastTarget = false;
-        hover2.SetActive(false);
+        hoverRingGo.SetActive(false);
 
         GameObject ring = NewUi("SelRing", dotLayer);
         selRing = (RectTransform)ring.transform;

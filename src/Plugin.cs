@@ -110,7 +110,7 @@ namespace Calsato.PortalCompass
 
         // Remembered per character in this world.
         Store.Entry store;
-        Entry beforeKey;
+        Entry targetBeforeSearch;
 
         Harmony harmony;
         float initWait, initRetry;
@@ -616,15 +616,15 @@ namespace Calsato.PortalCompass
         /// Loaded lazily as well, because a pin or history change can come before Open has set
         /// store.
         /// </summary>
-        Store.Entry S => store ?? (store = Store.For(StoreKey()));
+        Store.Entry CharacterStore => store ?? (store = Store.For(StoreKey()));
 
         IEnumerable<Entry> Portals => entries.Where(e => e.Key != "");
 
-        bool Pinned(Entry e) => e.Key != "" && S.pinned.Contains(e.Key);
+        bool Pinned(Entry e) => e.Key != "" && CharacterStore.pinned.Contains(e.Key);
 
-        long UsedAt(Entry e) => S.used.FirstOrDefault(u => u.k == e.Key)?.t ?? 0L;
+        long UsedAt(Entry e) => CharacterStore.used.FirstOrDefault(u => u.k == e.Key)?.t ?? 0L;
 
-        string Q => search ? search.text.Trim() : "";
+        string Query => search ? search.text.Trim() : "";
 
         // 0 = name starts with the query, 1 = a word does, 2 = anywhere, -1 = no match.
         static int Rank(Entry e, string q)
@@ -863,10 +863,10 @@ namespace Calsato.PortalCompass
                 {
                     search.DeactivateInputField();
                     search.text = "";
-                    if (beforeKey != null)
+                    if (targetBeforeSearch != null)
                     {
-                        SetTarget(beforeKey);
-                        Refresh(false, beforeKey);
+                        SetTarget(targetBeforeSearch);
+                        Refresh(false, targetBeforeSearch);
                     }
                     focusIn = 1;
                 }
@@ -899,7 +899,7 @@ namespace Calsato.PortalCompass
             lastSearch = search.text;
             if (lastSearch.Length == 0)
             {
-                beforeKey = SelectedEntry();
+                targetBeforeSearch = SelectedEntry();
             }
         }
 
