@@ -16,7 +16,7 @@ public sealed partial class Plugin
 {
     // ------------------------------------------------------------------------------- selection
 
-    Entry SelectedEntry() => dropdown && dropdown ? entries.FirstOrDefault(e => e.Index == dropdown.value) : null;
+    Entry SelectedEntry() => dropdown ? entries.FirstOrDefault(e => e.Index == dropdown.value) : null;
 
     /// <summary>
     /// Highlights nav item i; -1 clears it. A value past the end is clamped to the last item. With

@@ -301,7 +301,7 @@ public sealed partial class Plugin
         lr.anchorMax = new Vector2(1f, 0f);
         lr.pivot = new Vector2(0.5f, 0f);
         lr.offsetMin = new Vector2(Pad, BottomBar);
-        lr.offsetMax = new Vector2(-20f, 74f);
+        lr.offsetMax = new Vector2(-Pad, 74f);
         line.AddComponent<Image>().color = Border;
 
         selName = Label(root.transform, "", 15, Ink);
@@ -378,8 +378,7 @@ public sealed partial class Plugin
         }
         InputField f = go.AddComponent<InputField>();
         NoNav(f);
-        Color ink = Ink;
-        Text text = Label(go.transform, "", size, ink);
+        Text text = Label(go.transform, "", size, Ink);
         text.supportRichText = false;
         text.rectTransform.offsetMin = new Vector2(8f, 0f);
         text.rectTransform.offsetMax = new Vector2(-8f, 0f);
@@ -391,7 +390,7 @@ public sealed partial class Plugin
         f.placeholder = hint;
         f.targetGraphic = img;
         f.lineType = InputField.LineType.SingleLine;
-        f.caretColor = ink;
+        f.caretColor = Ink;
         return f;
     }
 
@@ -1042,10 +1041,9 @@ public sealed partial class Plugin
             Button button = dot.AddComponent<Button>();
             button.targetGraphic = img;
             NoNav(button);
-            Entry entry = e;
             button.onClick.AddListener(() =>
             {
-                int i = nav.FindIndex(n => n.Entry == entry);
+                int i = nav.FindIndex(n => n.Entry == e);
                 if (i >= 0)
                 {
                     Select(i, true);
@@ -1053,12 +1051,12 @@ public sealed partial class Plugin
                 focusIn = 1;
             });
             RightClick click = dot.AddComponent<RightClick>();
-            click.OnRight = pos => ShowContext(entry, pos);
-            click.OnDouble = () => LinkTo(entry);
+            click.OnRight = pos => ShowContext(e, pos);
+            click.OnDouble = () => LinkTo(e);
             Hover hover = dot.AddComponent<Hover>();
             hover.Show = () =>
             {
-                ShowMapLabel(entry, rt);
+                ShowMapLabel(e, rt);
                 ShowHoverRing(rt);
             };
             hover.Hide = () =>
@@ -1959,7 +1957,7 @@ public sealed partial class Plugin
         }
     }
 
-    static void ScrollRows(RectTransform content, RectTransform viewport, float wheel, float rowH = 40f)
+    static void ScrollRows(RectTransform content, RectTransform viewport, float wheel, float rowH = RowH)
     {
         float over = Mathf.Max(0f, content.rect.height - viewport.rect.height);
         // A notch moves a whole number of rows, each row plus the 4 spacing. With 4 rows per notch

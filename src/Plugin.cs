@@ -285,7 +285,7 @@ namespace Calsato.PortalCompass
             {
                 Logger.LogWarning("TeleportWorld.Teleport(Player) not found: 'last used' will not be recorded.");
             }
-            Logger.LogInfo("Portal Compass 1.0.0 on top of XPortal.");
+            Logger.LogInfo("Portal Compass " + Version + " on top of XPortal.");
             initDone = true;
             return true;
         }
